@@ -639,16 +639,8 @@ internal static class CatchUp
         prepared = true;
         try
         {
-            var others = new System.Collections.Generic.List<ulong>();
-            foreach (ulong id in Choosers(__instance))
-            {
-                if (id != pick.Target && !others.Contains(id))
-                {
-                    others.Add(id);
-                }
-            }
-
-            __instance.SetChoosingPlayersRpc(new Il2CppStructArray<ulong>(others.ToArray()));
+            // Only the player catching up chooses in this shop; the shop waits for them alone.
+            __instance.SetChoosingPlayersRpc(new Il2CppStructArray<ulong>(new[] { pick.Target }));
         }
         catch (System.Exception ex)
         {

@@ -7,6 +7,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using HarmonyLib;
+using Il2CppInterop.Runtime;
 using Unity.Netcode;
 using Unity.Collections;
 using UnityEngine;
@@ -334,6 +335,29 @@ namespace RunSaves
         // someone joined this run lately, or this game joined one lately
         internal static bool Recent => Time.unscaledTime - lastJoinAt < 600f
             || localSeenAt > 0f && Time.unscaledTime - localSeenAt < 600f;
+
+        // every frame (RunSavesUI): listens on each session's messaging manager, then runs the host's
+        // side or the joiner's
+        internal static void Tick()
+        {
+            try
+            {
+                var nm = NetworkManager.Singleton;
+                if (nm == null || !nm.IsListening || nm.CustomMessagingManager == null) { registeredOn = IntPtr.Zero; return; }
+                var messaging = nm.CustomMessagingManager;
+                if (registeredOn != messaging.Pointer)
+                {
+                    handler ??= DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>(
+                        new Action<ulong, FastBufferReader>(OnMessage));
+                    messaging.RegisterNamedMessageHandler(MessageName, handler);
+                    registeredOn = messaging.Pointer;
+                }
+                if (!Enabled) return;
+                if (nm.IsServer) HostTick();
+                else ClientTick();
+            }
+            catch (Exception e) { Plugin.Log.LogError($"Drop-in: {e.Message}"); }
+        }
 
         static void HostTick()
         {

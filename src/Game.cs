@@ -283,6 +283,23 @@ internal static class Game
         return list;
     }
 
+    /// <summary>Sets the stack count of each held artifact that the saved names list, the inverse
+    /// of ArtifactStacksOf. Artifacts not held are left alone; returns how many were set.</summary>
+    internal static int SetArtifactStacks(GameplayPlayerIdentity p, Dictionary<string, float> stacks)
+    {
+        int set = 0;
+        var values = ArtifactsOf(p)?.artifactValues;
+        if (values == null || stacks == null) return 0;
+        for (int i = 0; i < values.Count; i++)
+        {
+            var v = values[i];
+            if (v == null || !stacks.TryGetValue(v.ArtifactType.ToString(), out float s)) continue;
+            v.Stacks = s;
+            set++;
+        }
+        return set;
+    }
+
     internal static int RevivesPerformedOf(GameplayPlayerIdentity p)
     {
         try { return p.RevivesPerformed; } catch { return 0; }

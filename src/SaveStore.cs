@@ -91,10 +91,13 @@ namespace RunSaves
         {
             try
             {
+                // A write still pending is returned before looking at the file, which the writer
+                // may not have made yet.
+                if (cached != null && cachedStamp == DateTime.MaxValue) return cached;
                 if (!File.Exists(FilePath)) { cached = null; return null; }
                 var stamp = File.GetLastWriteTimeUtc(FilePath);
                 // A matching file timestamp means the file is unchanged since it was last parsed.
-                if (cached != null && (stamp == cachedStamp || cachedStamp == DateTime.MaxValue))
+                if (cached != null && stamp == cachedStamp)
                     return cached;
                 cached = JsonSerializer.Deserialize<RunSave>(File.ReadAllText(FilePath));
                 cachedStamp = stamp;

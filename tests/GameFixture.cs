@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using System.Text;
+using RunSaves;
+using Unity.Netcode;
+using UnityEngine;
+using Object = UnityEngine.Object;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RunSaves.Tests;
+
+/// <summary>The game, loaded once with the plug-in through the example's loader, as the host of a lobby.</summary>
+public sealed class GameFixture
+{
+    internal static readonly StringBuilder Log = new();
+    internal static string Folder;
+
+    public GameFixture()
+    {
+        Folder = Path.Combine(Path.GetTempPath(), "RunSaves-tests-" + Guid.NewGuid().ToString("N")[..8]);
+        Console.SetOut(new StringWriter(Log));
+        Play.Load(Folder, "Host");
+        GameScenes.HostLobby();
+    }
+}
+
+[CollectionDefinition("Game")]
+public class GameCollection : ICollectionFixture<GameFixture> { }
+
+/// <summary>What every test plays with: the game's actions and what the log said since a point.</summary>
+[Collection("Game")]
+public abstract class GameTest
+{
+    protected GameTest(GameFixture game) { }
+
+    protected static int Mark() => GameFixture.Log.Length;
+    protected static string Since(int mark) => GameFixture.Log.ToString(mark, GameFixture.Log.Length - mark);
+
+    protected static void Run(params string[] lines)
+    {
+        foreach (var line in lines) Play.Wait(Play.Do(line));
+    }
+
+    /// <summary>A fresh run on this host: back to the lobby first, with no save armed or on disk.</summary>
+    protected static void NewRun(params string[] lobby)
+    {
+        ToLobby();
+        Restorer.Armed = null;
+        SaveStore.Delete();
+        Run(lobby);
+        Run("start", "wait 2");
+    }
+
+    protected static void ToLobby()
+    {
+        if (!NetworkManager.Singleton.IsListening) GameScenes.HostLobby();
+        if (Object.FindObjectOfType<RunManager>() != null) Run("quit", "wait 0.2");
+    }
+
+    /// <summary>The toast on screen, or null when none is showing.</summary>
+    protected static string ToastText()
+    {
+        foreach (var t in Object.FindObjectsOfType<TMPro.TextMeshProUGUI>())
+            if (t.transform.parent?.gameObject.name == "Toast") return t.text;
+        return null;
+    }
+}
