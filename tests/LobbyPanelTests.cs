@@ -21,6 +21,9 @@ public class LobbyPanelTests : GameTest
     {
         NewRun("world FrozenAncients", "difficulty Hard", "modifier Horde 2");
         Run("quit", "wait 0.2");
+        // The save is written in the background; the tests go faster than a person would.
+        for (int i = 0; i < 200 && !(File.Exists(Path.Combine(SaveFolder, "save.json")) &&
+             !File.Exists(Path.Combine(SaveFolder, "save.json.tmp"))); i++) System.Threading.Thread.Sleep(10);
     }
 
     [Fact]
