@@ -10,16 +10,20 @@ using UnityEngine;
 
 string mode = args.Length > 0 ? args[0] : "host";
 string dir = null, name = mode == "host" ? "Host" : "Guest";
+int port = 7777;
 for (int i = 1; i + 1 < args.Length; i += 2)
 {
     if (args[i] == "--dir") dir = args[i + 1];
     else if (args[i] == "--name") name = args[i + 1];
+    else if (args[i] == "--port") port = int.Parse(args[i + 1]);
 }
 dir ??= Path.Combine(Path.GetTempPath(), "RunSaves-example-" + Guid.NewGuid().ToString("N")[..8]);
 Console.WriteLine($"Game folder: {dir}");
 Play.Load(dir, name);
+Unity.Netcode.NetworkManager.Singleton.NetworkConfig.Port = port;
 if (mode == "host") GameScenes.HostLobby();
-else { Console.Error.WriteLine($"Unknown mode '{mode}'; use host."); return 1; }
+else if (mode == "join") GameScenes.Join();
+else { Console.Error.WriteLine($"Unknown mode '{mode}'; use host or join."); return 1; }
 
 var lines = new BlockingCollection<string>();
 new Thread(() =>

@@ -60,7 +60,19 @@ public class MainMenuManager : NetworkBehaviour
         run.RandomSeed = UnityEngine.Random.Range(1, int.MaxValue);
         run.RunId = Guid.NewGuid().ToString("N").Substring(0, 12);
         FindObjectOfType<EOSLobbyService>()?.StartGame();
+        StartLevelOnClientsRpc(run.RandomSeed, run.RunId);
         GameScenes.LoadLevel();
+    }
+
+    /// <summary>The clients' run data: the lobby's world and difficulty, and the host's seed.</summary>
+    public void StartLevelOnClientsRpc(int randomSeed, string runId)
+    {
+        if (SendRpc(SendTo.NotServer, new object[] { randomSeed, runId })) return;
+        var run = FindObjectOfType<RunData>();
+        run.SelectedWorld = CurrentWorld.Value;
+        run.SelectedDifficulty = CurrentDifficulty.Value;
+        run.RandomSeed = randomSeed;
+        run.RunId = runId;
     }
 }
 

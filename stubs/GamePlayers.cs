@@ -190,9 +190,9 @@ public class GameplayPlayerIdentity : NetworkBehaviour
         var wizard = GameplayPlayer.For(OwnerClientId);
         if (wizard == null)
         {
-            var go = new GameObject("Wizard " + displayName);
-            wizard = go.AddComponent<GameplayPlayer>();
-            go.AddComponent<NetworkObject>().SpawnWithOwnership(OwnerClientId);
+            var go = NetworkManager.MakePrefab("Wizard");
+            wizard = go.GetComponent<GameplayPlayer>();
+            go.GetComponent<NetworkObject>().SpawnWithOwnership(OwnerClientId);
         }
         wizard.transform.position = position;
         if (hadWizard) return;

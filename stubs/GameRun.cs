@@ -225,11 +225,9 @@ public class LevelStarter : MonoBehaviour
 
     public GameplayPlayerIdentity SpawnIdentity(ulong clientId)
     {
-        var go = new GameObject("Player " + clientId);
-        var identity = go.AddComponent<GameplayPlayerIdentity>();
-        identity.spellEquipper = go.AddComponent<SpellEquipper>();
-        go.AddComponent<NetworkObject>().SpawnWithOwnership(clientId);
-        return identity;
+        var go = NetworkManager.MakePrefab("Player");
+        go.GetComponent<NetworkObject>().SpawnWithOwnership(clientId);
+        return go.GetComponent<GameplayPlayerIdentity>();
     }
 
     private void Start()

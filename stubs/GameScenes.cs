@@ -30,6 +30,21 @@ public static class GameScenes
             root.AddComponent<EOSLobbyService>();
             root.AddComponent<RunData>();
             Object.DontDestroyOnLoad(root);
+            NetworkManager.Singleton.OnClientDisconnectCallback += Disconnected;
+            NetworkManager.Prefabs["Player"] = () =>
+            {
+                var go = new GameObject("Player");
+                go.AddComponent<GameplayPlayerIdentity>().spellEquipper = go.AddComponent<SpellEquipper>();
+                go.AddComponent<NetworkObject>();
+                return go;
+            };
+            NetworkManager.Prefabs["Wizard"] = () =>
+            {
+                var go = new GameObject("Wizard");
+                go.AddComponent<GameplayPlayer>();
+                go.AddComponent<NetworkObject>();
+                return go;
+            };
         }
         SceneManager.LoadScene(MainMenu);
     }
@@ -46,9 +61,25 @@ public static class GameScenes
         SpawnSceneObjects();
     }
 
+    /// <summary>This computer asks the host at NetworkConfig.Port to let it in, with its profile.</summary>
+    public static void Join()
+    {
+        var nm = NetworkManager.Singleton;
+        nm.NetworkConfig.ConnectionData = LocalProfile.Payload();
+        nm.StartClient();
+    }
+
+    /// <summary>The host loses a player from its session; a client that lost its host is back in its menu.</summary>
+    private static void Disconnected(ulong clientId)
+    {
+        var nm = NetworkManager.Singleton;
+        if (nm.IsServer) root.GetComponent<SessionManager>().RemovePlayerData(clientId);
+        else if (!nm.IsListening) SceneManager.LoadScene(MainMenu);
+    }
+
     public static void LoadLevel()
     {
-        SceneManager.LoadScene(Level);
+        NetworkManager.Singleton.SceneManager.LoadScene(Level);
         SpawnSceneObjects();
     }
 
@@ -58,7 +89,7 @@ public static class GameScenes
         var lobby = root.GetComponent<EOSLobbyService>();
         lobby.SetGameIsOngoing(false);
         lobby.SetLobbyJoinable(true);
-        SceneManager.LoadScene(MainMenu);
+        NetworkManager.Singleton.SceneManager.LoadScene(MainMenu);
         SpawnSceneObjects();
     }
 

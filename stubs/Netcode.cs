@@ -117,9 +117,11 @@ namespace Unity.Netcode
         /// <summary>The payload a client sends with its connection request.</summary>
         public byte[] ConnectionData { get; set; } = Array.Empty<byte>();
         public bool ConnectionApproval { get; set; } = true;
+        /// <summary>The transport's port on 127.0.0.1: the host listens there and clients connect there.</summary>
+        public int Port { get; set; } = 7777;
     }
 
-    public class NetworkManager : MonoBehaviour
+    public partial class NetworkManager : MonoBehaviour
     {
         public const ulong ServerClientId = 0;
         public static NetworkManager Singleton { get; private set; }
@@ -163,6 +165,7 @@ namespace Unity.Netcode
         {
             if (IsListening) throw new InvalidOperationException("Netcode is already running.");
             Begin(server: true, client: true);
+            Listen();
             LocalClientId = ServerClientId;
             ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
             IsConnectedClient = true;
@@ -175,6 +178,7 @@ namespace Unity.Netcode
         {
             if (IsListening) throw new InvalidOperationException("Netcode is already running.");
             Begin(server: false, client: true);
+            Connect();
             return true;
         }
 
@@ -189,6 +193,7 @@ namespace Unity.Netcode
         public void Shutdown()
         {
             if (!IsListening) return;
+            CloseLinks();
             foreach (var o in new List<NetworkObject>(spawned.Values)) o.Despawn(false);
             spawned.Clear();
             ConnectedClients.Clear();
@@ -200,15 +205,10 @@ namespace Unity.Netcode
         /// <summary>Server: the client is let go, and every side hears it.</summary>
         public void DisconnectClient(ulong clientId)
         {
-            if (!IsServer || !ConnectedClients.Remove(clientId)) return;
-            foreach (var o in new List<NetworkObject>(spawned.Values)) if (o.OwnerClientId == clientId) o.Despawn();
-            OnClientDisconnectCallback?.Invoke(clientId);
-        }
-
-        internal void SendNamed(string name, ulong to, byte[] payload)
-        {
-            if (!IsListening) return;
-            if (!ConnectedClients.ContainsKey(to) && !(to == ServerClientId && !IsServer)) return;
+            var link = IsServer ? links.Find(l => l.Approved && l.ClientId == clientId) : null;
+            if (link == null) return;
+            link.Close();
+            Closed(link);
         }
 
         internal ulong Register(NetworkObject o)
@@ -227,6 +227,8 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get; internal set; }
         public ulong OwnerClientId { get; internal set; }
         public bool IsSpawned { get; private set; }
+        /// <summary>The network prefab this was made from; null for an object of the scene.</summary>
+        internal string prefab;
 
         public void Spawn() => SpawnWithOwnership(NetworkManager.ServerClientId);
 
@@ -237,6 +239,17 @@ namespace Unity.Netcode
             OwnerClientId = clientId;
             nm.Register(this);
             IsSpawned = true;
+            nm.ToClients(nm.SpawnFrame(this));
+            foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.NetworkSpawned(this);
+        }
+
+        /// <summary>On a client: the server spawned this, with its id and owner.</summary>
+        internal void SpawnHere(ulong id, ulong owner)
+        {
+            NetworkObjectId = id;
+            OwnerClientId = owner;
+            NetworkManager.Singleton.spawned[id] = this;
+            IsSpawned = true;
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.NetworkSpawned(this);
         }
 
@@ -246,7 +259,9 @@ namespace Unity.Netcode
         {
             if (!IsSpawned) return;
             IsSpawned = false;
-            NetworkManager.Singleton?.spawned.Remove(NetworkObjectId);
+            var nm = NetworkManager.Singleton;
+            nm?.spawned.Remove(NetworkObjectId);
+            if (nm != null && nm.IsServer && nm.IsListening) nm.ToClients(new System.Text.Json.Nodes.JsonObject { ["k"] = "despawn", ["id"] = NetworkObjectId });
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDespawn();
             if (destroy) Destroy(gameObject);
         }
@@ -258,6 +273,7 @@ namespace Unity.Netcode
         public __RpcExecStage __rpc_exec_stage;
 
         private NetworkObject netObject;
+        private string executing;
         /// <summary>The network object on this game object or the nearest above it.</summary>
         public NetworkObject NetworkObject
         {
@@ -291,18 +307,11 @@ namespace Unity.Netcode
         /// </summary>
         protected bool SendRpc(SendTo to, object[] args, [System.Runtime.CompilerServices.CallerMemberName] string rpc = null)
         {
-            if (__rpc_exec_stage == __RpcExecStage.Execute) return false;
+            // An RPC called from inside another one's body is sent like any other call.
+            if (__rpc_exec_stage == __RpcExecStage.Execute && (executing == null || executing == rpc)) return false;
             var nm = NetworkManager;
             if (nm == null || !nm.IsListening) throw new InvalidOperationException($"{rpc} can't be sent: netcode isn't running.");
-            bool here = to switch
-            {
-                SendTo.Server => nm.IsServer,
-                SendTo.Everyone => true,
-                SendTo.Owner => OwnerClientId == nm.LocalClientId,
-                SendTo.NotServer => !nm.IsServer,
-                _ => false
-            };
-            if (here) Execute(rpc, args);
+            nm.Route(this, rpc, to, args, nm.LocalClientId);
             return true;
         }
 
@@ -310,13 +319,15 @@ namespace Unity.Netcode
         {
             var m = GetType().GetMethod(rpc, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             var was = __rpc_exec_stage;
+            var wasRpc = executing;
             __rpc_exec_stage = __RpcExecStage.Execute;
+            executing = rpc;
             try { m.Invoke(this, args); }
             catch (TargetInvocationException e) when (e.InnerException != null)
             {
                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
             }
-            finally { __rpc_exec_stage = was; }
+            finally { __rpc_exec_stage = was; executing = wasRpc; }
         }
     }
 

@@ -22,7 +22,18 @@ public sealed class GameFixture
         Folder = Path.Combine(Path.GetTempPath(), "RunSaves-tests-" + Guid.NewGuid().ToString("N")[..8]);
         Console.SetOut(new StringWriter(Log));
         Play.Load(Folder, "Host");
+        NetworkManager.Singleton.NetworkConfig.Port = FreePort();
         GameScenes.HostLobby();
+    }
+
+    /// <summary>A port no one listens on now.</summary>
+    internal static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
     }
 }
 
