@@ -79,11 +79,12 @@ public class RunManager : NetworkBehaviour
         running = true;
     }
 
-    /// <summary>A wave begins: held artifacts gain half a stack.</summary>
+    /// <summary>A wave begins: held artifacts gain half a stack, and every third wave brings an artifact shop.</summary>
     public void StartWave(WaveConfiguration wave)
     {
         foreach (var p in FindObjectsOfType<GameplayPlayerIdentity>())
             foreach (var v in p.Artifacts.TryCast<PlayerArtifacts>().artifactValues) v.Stacks += 0.5f;
+        if (IsServer && CurrentWave.Value % 3 == 0) FindObjectOfType<StoreManager>().OfferStoreToAllPlayers(StoreType.Artifact);
     }
 
     private void Update()

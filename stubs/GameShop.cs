@@ -1,6 +1,7 @@
 // Stand-in for the game's shop (Assembly-CSharp): the store manager that offers a shop to every player,
 // keeps who is left to choose, runs the countdown after the first choice and forces the rest, the store
-// panel with its cards, and the check for whether a spell shop is due. A shop doesn't pause the game.
+// panel with its cards, and the check for whether a spell shop is due. The game stands still while a shop is
+// open.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -204,6 +205,7 @@ public class StoreManager : NetworkBehaviour
         if (SendRpc(SendTo.Everyone, new object[] { storeType, partyLevel })) return;
         IsExitingStore = false;
         shownType = storeType;
+        Time.timeScale = 0f;
         storePanel.gameObject.SetActive(true);
         storePanel.SetOptions(storeType, partyLevel);
     }
@@ -251,7 +253,7 @@ public class StoreManager : NetworkBehaviour
         if (!IsServer) return;
         if (isCountdownTimerActive)
         {
-            countdownTimer -= Time.deltaTime;
+            countdownTimer -= Time.unscaledDeltaTime;
             if (countdownTimer <= 0f)
             {
                 isCountdownTimerActive = false;
@@ -298,6 +300,7 @@ public class StoreManager : NetworkBehaviour
         if (SendRpc(SendTo.Everyone, Array.Empty<object>())) return;
         IsExitingStore = false;
         storePanel.activeImprovementCards.Clear();
+        Time.timeScale = 1f;
     }
 
     /// <summary>Everywhere: the shop stops at once (the run is ending).</summary>
@@ -309,5 +312,6 @@ public class StoreManager : NetworkBehaviour
         storesToShow.Clear();
         storePanel.gameObject.SetActive(false);
         IsExitingStore = false;
+        Time.timeScale = 1f;
     }
 }
