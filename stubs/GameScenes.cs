@@ -137,6 +137,7 @@ public static class GameScenes
 
     private static void BuildMainMenu()
     {
+        Time.timeScale = 1f;
         var menu = new GameObject("MainMenu");
         menu.AddComponent<MainMenuManager>();
         menu.AddComponent<NetworkObject>();
@@ -147,6 +148,7 @@ public static class GameScenes
 
     private static void BuildLevel()
     {
+        Time.timeScale = 1f;
         var level = new GameObject("Level");
         level.AddComponent<RunManager>();
         level.AddComponent<PartyLevelManager>();

@@ -54,6 +54,23 @@ public abstract class GameTest
         foreach (var line in lines) Play.Wait(Play.Do(line));
     }
 
+    /// <summary>Plays frames in real time, as the other computer does, until the condition holds; false
+    /// when it doesn't within that long.</summary>
+    protected static bool Live(float seconds, Func<bool> until = null)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        double last = 0;
+        while (clock.Elapsed.TotalSeconds < seconds)
+        {
+            if (until != null && until()) return true;
+            System.Threading.Thread.Sleep(15);
+            double now = clock.Elapsed.TotalSeconds;
+            FrameLoop.Step((float)(now - last));
+            last = now;
+        }
+        return until == null || until();
+    }
+
     /// <summary>A fresh run on this host: back to the lobby first, with no save armed or on disk.</summary>
     protected static void NewRun(params string[] lobby)
     {
