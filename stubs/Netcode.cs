@@ -143,8 +143,8 @@ namespace Unity.Netcode
 
         public class ConnectionApprovalRequest
         {
-            public Il2CppStructArray<byte> Payload { get; internal set; }
-            public ulong ClientNetworkId { get; internal set; }
+            public Il2CppStructArray<byte> Payload { get; set; }
+            public ulong ClientNetworkId { get; set; }
         }
 
         public class ConnectionApprovalResponse

@@ -54,6 +54,17 @@ public abstract class GameTest
         foreach (var line in lines) Play.Wait(Play.Do(line));
     }
 
+    /// <summary>Plays frames on the tests' clock until the condition holds; false when it doesn't within that long.</summary>
+    protected static bool Until(Func<bool> condition, float seconds)
+    {
+        for (float t = 0; t < seconds; t += Play.Frame)
+        {
+            if (condition()) return true;
+            FrameLoop.Step(Play.Frame);
+        }
+        return condition();
+    }
+
     /// <summary>Plays frames in real time, as the other computer does, until the condition holds; false
     /// when it doesn't within that long.</summary>
     protected static bool Live(float seconds, Func<bool> until = null)
@@ -77,6 +88,10 @@ public abstract class GameTest
         ToLobby();
         Restorer.Armed = null;
         SaveStore.Delete();
+        var menu = Object.FindObjectOfType<MainMenuManager>();
+        menu.SetActiveModifiers(new Il2CppSystem.Collections.Generic.List<ModifierSelection>());
+        menu.SetModifiersOnServer();
+        Run("world VerdantMeadows", "difficulty Normal");
         Run(lobby);
         Run("start", "wait 2");
     }

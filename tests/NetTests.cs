@@ -42,7 +42,7 @@ public class NetTests : GameTest
         string dir = Path.Combine(GameFixture.Folder, "host-peer");
         Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(dir, "BepInEx", "config", Plugin.Guid + ".cfg"),
-            "[Saving]\nAutosaveIntervalSeconds = 45\nShowAutosaveMessage = false\n\n[Catch-up]\nUpgradePicks = 7\n");
+            "[Saving]\nAutosaveIntervalSeconds = 45\nShowAutosaveMessage = false\n\n[Restoring]\nLobbyPrompt = false\n\n[Catch-up]\nUpgradePicks = 7\n");
         int port = GameFixture.FreePort(), own = Port;
         using var host = new Peer("host", port, "Other", dir);
         Net.Shutdown();
@@ -53,6 +53,7 @@ public class NetTests : GameTest
             Assert.True(Live(20, () => Plugin.CatchUpPicks.Value == 7), host.Output);
             Assert.Equal(45, Plugin.AutosaveIntervalSeconds.Value);
             Assert.True(Plugin.ToastOnAutosave.Value);
+            Assert.True(Plugin.ShowLobbyPrompt.Value);
             Assert.Contains("UpgradePicks = 15", File.ReadAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg")));
             Net.Shutdown();
             Live(0.2f);
@@ -75,7 +76,7 @@ public class NetTests : GameTest
         Restorer.Armed = null;
         SaveStore.Delete();
         StartWithPeer(peer);
-        peer.Do("pick spell Meteor");
+        peer.Do("pick spell Meteor", "pick artifact Ring");
         Assert.True(Live(10, () => Game.SpellsOf(Other()).Contains(SpellType.Meteor)), peer.Output);
         Run("quit");
         Assert.True(Live(10, () => SaveStore.Read()?.Players.Any(p => p.Spells.Contains("Meteor")) == true),
@@ -85,6 +86,7 @@ public class NetTests : GameTest
         StartWithPeer(peer);
         Assert.True(Live(30, () => peer.Output.Contains("Host restored run: re-equipping")), peer.Output);
         Assert.True(Live(10, () => Game.SpellsOf(Other()).Contains(SpellType.Meteor)), peer.Output);
+        Assert.True(Live(10, () => peer.Output.Contains("Host restored run: 1 artifact stacks for Guest.")), peer.Output);
     }
 
     [Fact]
