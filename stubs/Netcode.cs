@@ -116,7 +116,6 @@ namespace Unity.Netcode
     {
         /// <summary>The payload a client sends with its connection request.</summary>
         public byte[] ConnectionData { get; set; } = Array.Empty<byte>();
-        public bool ConnectionApproval { get; set; } = true;
         /// <summary>The transport's port on 127.0.0.1: the host listens there and clients connect there.</summary>
         public int Port { get; set; } = 7777;
     }
