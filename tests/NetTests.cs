@@ -77,7 +77,7 @@ public class NetTests : GameTest
         SaveStore.Delete();
         StartWithPeer(peer);
         peer.Do("pick spell Meteor", "pick artifact Ring");
-        Assert.True(Live(10, () => Game.SpellsOf(Other()).Contains(SpellType.Meteor)), peer.Output);
+        Assert.True(Live(10, () => Game.SpellsOf(Other()).Contains(SpellType.Meteor) && Game.ArtifactStacksOf(Other()).ContainsKey("Ring")), peer.Output);
         Run("quit");
         Assert.True(Live(10, () => SaveStore.Read()?.Players.Any(p => p.Spells.Contains("Meteor")) == true),
             System.Text.Json.JsonSerializer.Serialize(SaveStore.Read()) + Since(0));

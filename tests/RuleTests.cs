@@ -167,7 +167,9 @@ public class RuleTests : GameTest
         var again = new RunSave { World = save.World, Wave = 7, Players = save.Players };
         SaveStore.Write(again);
         Assert.Same(again, SaveStore.Read());
-        for (int i = 0; i < 200 && !SaveStore.Exists; i++) System.Threading.Thread.Sleep(10);
+        string file = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "RunSaves", "save.json");
+        for (int i = 0; i < 300 && !(System.IO.File.Exists(file) && System.IO.File.ReadAllText(file).Contains("\"Wave\": 7")); i++)
+            System.Threading.Thread.Sleep(10);
         SaveStore.Delete();
         Assert.Null(SaveStore.Read());
         string prev = System.IO.File.ReadAllText(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "RunSaves", "save.prev.json"));
