@@ -104,12 +104,10 @@ namespace BepInEx.Logging
             }
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -145,16 +143,14 @@ namespace BepInEx.Configuration
     /// <summary>The text written above a setting, and the values it may take.</summary>
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     /// <summary>Limits the values a setting may take.</summary>
@@ -691,7 +687,6 @@ namespace BepInEx.Unity.IL2CPP
 
         public abstract void Load();
 
-        public virtual bool Unload() => false;
 
         /// <summary>Adds a component of type T to the loader's hidden manager object.</summary>
         public T AddComponent<T>() where T : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase =>

@@ -31,7 +31,6 @@ public class PauseMenuManager : MonoBehaviour
     public Button settingsButton;
     public Button resumeButton;
     public Button quitButton;
-    public bool IsOpen => menu.activeSelf;
 
     public void Open() => menu.SetActive(true);
     public void Close() => menu.SetActive(false);

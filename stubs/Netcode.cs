@@ -89,7 +89,6 @@ namespace Unity.Netcode
         internal CustomMessagingManager(NetworkManager manager) { this.manager = manager; }
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
-        public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
 
         public void SendNamedMessage(string name, ulong clientId, FastBufferWriter writer, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
             => manager.SendNamed(name, clientId, writer.ToArray());
@@ -127,8 +126,6 @@ namespace Unity.Netcode
 
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsConnectedClient { get; internal set; }
         public ulong LocalClientId { get; internal set; }
         public NetworkConfig NetworkConfig { get; } = new NetworkConfig();
@@ -149,7 +146,6 @@ namespace Unity.Netcode
         public class ConnectionApprovalResponse
         {
             public bool Approved { get; set; }
-            public bool CreatePlayerObject { get; set; }
             public bool Pending { get; set; }
             public string Reason { get; set; }
         }
@@ -163,7 +159,7 @@ namespace Unity.Netcode
         public bool StartHost()
         {
             if (IsListening) throw new InvalidOperationException("Netcode is already running.");
-            Begin(server: true, client: true);
+            Begin(server: true);
             Listen();
             LocalClientId = ServerClientId;
             ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
@@ -176,16 +172,15 @@ namespace Unity.Netcode
         public bool StartClient()
         {
             if (IsListening) throw new InvalidOperationException("Netcode is already running.");
-            Begin(server: false, client: true);
+            Begin(server: false);
             Connect();
             return true;
         }
 
-        private void Begin(bool server, bool client)
+        private void Begin(bool server)
         {
             IsListening = true;
             IsServer = server;
-            IsClient = client;
             CustomMessagingManager = new CustomMessagingManager(this);
         }
 
@@ -196,7 +191,7 @@ namespace Unity.Netcode
             foreach (var o in new List<NetworkObject>(spawned.Values)) o.Despawn(false);
             spawned.Clear();
             ConnectedClients.Clear();
-            IsListening = IsServer = IsClient = IsConnectedClient = false;
+            IsListening = IsServer = IsConnectedClient = false;
             LocalClientId = 0;
             CustomMessagingManager = null;
         }
@@ -288,8 +283,6 @@ namespace Unity.Netcode
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
         public bool IsOwner => IsSpawned && NetworkManager != null && NetworkManager.LocalClientId == OwnerClientId;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
 
         internal void NetworkSpawned(NetworkObject o)
         {
@@ -332,21 +325,7 @@ namespace Unity.Netcode
 
     public class NetworkVariable<T>
     {
-        private T value;
-        public NetworkVariable(T value = default) { this.value = value; }
-        public delegate void OnValueChangedDelegate(T previousValue, T newValue);
-        public OnValueChangedDelegate OnValueChanged;
-
-        public T Value
-        {
-            get => value;
-            set
-            {
-                if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
-                var previous = this.value;
-                this.value = value;
-                OnValueChanged?.Invoke(previous, value);
-            }
-        }
+        public NetworkVariable(T value = default) { Value = value; }
+        public T Value { get; set; }
     }
 }

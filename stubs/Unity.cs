@@ -189,7 +189,6 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine co) { if (co != null) co.done = true; }
-        public void StopAllCoroutines() { foreach (var co in World.coroutines) if (co.owner == this) co.done = true; }
     }
 
     public class Transform : Component
@@ -199,8 +198,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Vector3 position { get; set; }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         internal Transform Root => parentTransform == null ? this : parentTransform.Root;
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -261,7 +258,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>Stand-in for the engine's player loop: one call is one frame of <paramref name="seconds"/>.</summary>
@@ -269,7 +265,6 @@ namespace UnityEngine
     {
         public static void Step(float seconds)
         {
-            Time.frameCount++;
             Time.unscaledDeltaTime = seconds;
             Time.deltaTime = seconds * Time.timeScale;
             Time.unscaledTime += seconds;

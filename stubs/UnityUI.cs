@@ -17,8 +17,6 @@ namespace UnityEngine.Events
     {
         private List<UnityAction> listeners = new();
         public void AddListener(UnityAction call) { if (call != null) listeners.Add(call); }
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
         internal override UnityEventBase Copy()
         {
@@ -146,7 +144,6 @@ namespace UnityEngine.InputSystem
     {
         public Key keyCode { get; internal set; }
         public bool wasPressedThisFrame { get; internal set; }
-        public bool isPressed => wasPressedThisFrame;
     }
 
     public class Keyboard
