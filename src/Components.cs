@@ -155,6 +155,8 @@ internal static partial class HostConfig
         try
         {
             reader.ReadValueSafe(out string all, false);
+            // The handler stays registered while isActive says no; Tick would put each value back.
+            if (!(active == null || active.Invoke())) return;
             // Begin runs on the first message only, so the saved SaveOnConfigSet value is this
             // computer's own and not one already turned off.
             if (!overriding) Begin();
