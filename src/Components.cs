@@ -119,15 +119,15 @@ internal static partial class HostConfig
         if (Time.unscaledTime < nextSend || nm.CustomMessagingManager == null) return;
         nextSend = Time.unscaledTime + 1.5f;
 
-        var byId = new List<string>();
+        var values = new List<string>();
         foreach (var kv in cfg)
         {
             if (IsPersonal(kv.Key)) continue;
             // Each value is "section␟key␟value", and the values are joined with ␞. OnReceived
             // splits on these two characters, so any value containing either one is dropped there.
-            byId.Add(kv.Key.Section + "\u001F" + kv.Key.Key + "\u001F" + kv.Value.GetSerializedValue());
+            values.Add(kv.Key.Section + "\u001F" + kv.Key.Key + "\u001F" + kv.Value.GetSerializedValue());
         }
-        string all = string.Join("\u001E", byId);
+        string all = string.Join("\u001E", values);
 
         // The string is written as UTF-16 at 2 bytes a character, so all.Length * 2 plus 64 bytes
         // of headroom is enough room for the header.

@@ -459,18 +459,18 @@ namespace RunSaves
                 case 3:
                     // the wizard comes before its spells, so "has a wizard" isn't "has every spell"; the
                     // next step waits until spells stop arriving
-                    int nsp = Game.SpellsOf(j.Identity).Count;
-                    if (nsp != j.Spells) { j.Spells = nsp; j.SpellsSince = now; }
+                    int spellCount = Game.SpellsOf(j.Identity).Count;
+                    if (spellCount != j.Spells) { j.Spells = spellCount; j.SpellsSince = now; }
                     // once their game said the level is loaded, wait for it to start the run too (at most 12 s)
                     bool started = j.Started || !j.Ready || now - j.At > 12f;
-                    bool arrived = nsp > 0 && now - j.SpellsSince > 3f && HasWizard(j.Id) && started;
+                    bool arrived = spellCount > 0 && now - j.SpellsSince > 3f && HasWizard(j.Id) && started;
                     // Waits up to 30 s from the respawn for the wizard, its spells and the run
                     // start.
                     if (!arrived && now - j.At < 30f) break;
                     // a wizard that never came up gets no catch-up picks
                     if (!arrived)
                     {
-                        Plugin.Log.LogWarning($"Drop-in: {j.Name}'s wizard didn't come up within 30 s (spells: {nsp}, wizard: {HasWizard(j.Id)}); no catch-up picks.");
+                        Plugin.Log.LogWarning($"Drop-in: {j.Name}'s wizard didn't come up within 30 s (spells: {spellCount}, wizard: {HasWizard(j.Id)}); no catch-up picks.");
                         Toast.Show(j.Name + "'s game didn't finish joining. No catch-up picks.", 6f);
                         joiners.Remove(j.Id);
                         break;
@@ -499,7 +499,7 @@ namespace RunSaves
             var identity = j.Identity;
             if (!Game.Alive(identity)) return;
             // their game gets the run's clock
-            try { var sr = Game.Run; if (sr) Net.SendTime(sr.currentCycleTimeInSeconds, sr.currentRunTimeInSeconds); } catch { }
+            try { var run = Game.Run; if (run) Net.SendTime(run.currentCycleTimeInSeconds, run.currentRunTimeInSeconds); } catch { }
             if (j.OldLog != null && j.OldLog.Count > 0)
             {
                 Plugin.Log.LogInfo($"Drop-in: {j.Name} was in this run before; restoring {j.OldSpells.Count} spells and {j.OldLog.Count} upgrades.");

@@ -265,22 +265,22 @@ internal static class Game
     /// name. Artifacts without stacks are left out.</summary>
     internal static Dictionary<string, float> ArtifactStacksOf(GameplayPlayerIdentity p)
     {
-        var list = new Dictionary<string, float>();
+        var stacks = new Dictionary<string, float>();
         try
         {
             var values = ArtifactsOf(p)?.artifactValues;
-            if (values == null) return list;
+            if (values == null) return stacks;
             for (int i = 0; i < values.Count; i++)
             {
                 var v = values[i];
                 if (v == null) continue;
                 float s = v.Stacks;
                 // A stack count of exactly zero means the artifact is not held.
-                if (s != 0) list[v.ArtifactType.ToString()] = s;
+                if (s != 0) stacks[v.ArtifactType.ToString()] = s;
             }
         }
         catch (Exception ex) { Plugin.Log.LogWarning($"Reading artifact stacks: {ex.Message}"); }
-        return list;
+        return stacks;
     }
 
     /// <summary>Sets the stack count of each held artifact that the saved names list, the inverse

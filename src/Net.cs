@@ -109,10 +109,10 @@ namespace RunSaves
                 }
                 // Every client gets this broadcast, so the id picks the player it is about. The
                 // message is dropped if that player can't be found.
-                GameplayPlayerIdentity who2 = Game.PlayerFor(who, false);
-                if (who2 == null) return;
-                int n = Restorer.ApplyCounters(who2, stacks, revives);
-                Plugin.Log.LogInfo($"Host restored run: {n} artifact stacks for {Game.NameOf(who2)}.");
+                GameplayPlayerIdentity player = Game.PlayerFor(who, false);
+                if (player == null) return;
+                int n = Restorer.ApplyCounters(player, stacks, revives);
+                Plugin.Log.LogInfo($"Host restored run: {n} artifact stacks for {Game.NameOf(player)}.");
             }
             catch (System.Exception ex) { Plugin.Log.LogError($"Receive counters: {ex}"); }
         }

@@ -161,19 +161,19 @@ namespace RunSaves
                 // Saved wave 0 becomes 1, and a wave past the end of this configuration becomes
                 // the last wave.
                 int target = Math.Clamp(active.Wave, 1, total);
-                float wt = cfg.RunDurationInSeconds / total;
+                float waveSeconds = cfg.RunDurationInSeconds / total;
 
                 __instance._waves_5__2 = waves;
-                __instance._timeBetweenWavesInSeconds_5__3 = wt;
-                // With 10 waves, a 600 s run and a saved wave of 4, wt is 60, the index starts at
-                // 2 and CurrentWave at 3, so the loop's own step lands on wave 4.
+                __instance._timeBetweenWavesInSeconds_5__3 = waveSeconds;
+                // With 10 waves, a 600 s run and a saved wave of 4, waveSeconds is 60, the index
+                // starts at 2 and CurrentWave at 3, so the loop's own step lands on wave 4.
                 __instance._index_5__4 = target - 2;            // first iteration resumes at `target`
                 run.CurrentWave.Value = target - 1;
                 __instance.__1__state = 1;                      // past the one-time per-wave stat setup
 
                 // This is the clock at the start of the target wave: wave 4 at 60 s per wave gives
                 // 180 s.
-                float counter = (target - 1) * wt;
+                float counter = (target - 1) * waveSeconds;
                 run.currentCycleTimeInSeconds = counter;
                 // This keeps the run time from earlier cycles. With RunTime 1500, CycleTime 300
                 // and counter 180 it becomes 1380. Max keeps it at least the cycle counter if the

@@ -207,11 +207,11 @@ namespace RunSaves
 
                 SaveStore.Write(save);
 
-                int ups = 0;
-                foreach (var entry in save.Players) ups += entry.Improvements.Count;
+                int upgrades = 0;
+                foreach (var entry in save.Players) upgrades += entry.Improvements.Count;
                 message = $"Run saved - wave {save.Wave}, level {save.PartyLevel}";
                 Plugin.Log.LogInfo($"Saved run ({reason}): {save.World}, cycle {save.Cycle}, wave {save.Wave}/{save.WaveCount}, " +
-                    $"level {save.PartyLevel}, {save.Players.Count} players, {ups} upgrades.");
+                    $"level {save.PartyLevel}, {save.Players.Count} players, {upgrades} upgrades.");
                 return true;
             }
             catch (Exception e)

@@ -56,11 +56,11 @@ internal static class StatsFix
 
             // Built against the server's shared gameplay events, the same source the other
             // trackers use.
-            var nt = new PlayerStatsTracker(clientId, tracker.serverGameplayEvents);
+            var created = new PlayerStatsTracker(clientId, tracker.serverGameplayEvents);
             // Added before StartTracking so that, if starting throws, the entry still exists and
             // is never rebuilt on each sync.
-            trackers.Add(nt);
-            nt.StartTracking();
+            trackers.Add(created);
+            created.StartTracking();
             Plugin.Log.LogInfo($"Drop-in: started tracking stats for client {clientId}.");
         }
         catch (Exception ex) { Plugin.Log.LogWarning($"Drop-in (stats for client {clientId}): {ex.Message}"); }
