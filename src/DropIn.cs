@@ -247,10 +247,8 @@ namespace RunSaves
 
                 var session = Session;
                 if (session == null) return true;
-                // a full session is left to the game's own check
-                int max = MaxPlayers();
                 // A session already at the limit is left to the game's own check.
-                if (session.GetNumberOfPlayers() >= max) return true;
+                if (session.GetNumberOfPlayers() >= MaxPlayers()) return true;
 
                 var cid = request.ClientNetworkId;
                 var name = S("DisplayName");

@@ -40,9 +40,8 @@ namespace RunSaves
             {
                 if (!Plugin.SaveOnQuit.Value) return;
                 if (!CanSave(out _)) return;
-                string ignored;
                 // OwnsSave marks that the file on disk belongs to this run.
-                if (Save("quit", out ignored)) OwnsSave = true;
+                if (Save("quit", out _)) OwnsSave = true;
             }
             catch (Exception e) { Plugin.Log.LogError($"Save on quit: {e}"); }
         }
@@ -86,15 +85,14 @@ namespace RunSaves
         internal static void Tick()
         {
             int interval = Plugin.AutosaveIntervalSeconds.Value;
-            string ignored;
             if (interval > 0 && Time.unscaledTime - lastSaveAt >= interval
                 && Recorder.RunActive && !Restorer.Busy && !Game.StoreBusy
-                && CanSave(out ignored))
+                && CanSave(out _))
             {
                 // The timer is reset before saving, so a save that fails waits a whole interval
                 // before trying again.
                 lastSaveAt = Time.unscaledTime;
-                if (Save("auto", out ignored)) OwnsSave = true;
+                if (Save("auto", out _)) OwnsSave = true;
             }
 
             if (!autosavePending) return;

@@ -32,8 +32,7 @@ internal static class ShopDiag
         {
             if (!On) return;
             string who = Game.IsServer ? "host" : "client " + Game.LocalClientId();
-            string msg = $"Shop [{who}, t={UnityEngine.Time.unscaledTime:0.0}]: {what}";
-            Plugin.Log.LogInfo(msg);
+            Plugin.Log.LogInfo($"Shop [{who}, t={UnityEngine.Time.unscaledTime:0.0}]: {what}");
         }
         catch { }
     }
