@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using GameplayEntities.Data;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
@@ -15,7 +16,7 @@ namespace RunSaves;
 internal static class CatchUp
 {
     private const string MessageName = "minetro.RunSaves.CatchUp";
-    private static Unity.Netcode.CustomMessagingManager.HandleNamedMessageDelegate handler;
+    private static CustomMessagingManager.HandleNamedMessageDelegate handler;
     private static System.IntPtr registeredOn;
 
     private sealed class Pick
@@ -35,10 +36,10 @@ internal static class CatchUp
         Upgrade
     }
 
-    private static readonly System.Collections.Generic.Queue<Pick> queue = new();
+    private static readonly Queue<Pick> queue = new();
 
     // The repetitions of the upgrade pick in progress: the first choice counts once, the rest are resent.
-    private static readonly System.Collections.Generic.List<System.Action> repeats = new();
+    private static readonly List<System.Action> repeats = new();
 
     // Host side.
     private static bool hostSession;
@@ -50,7 +51,7 @@ internal static class CatchUp
     private static bool forceCountdown;
     private static bool prepared;
     // Store offers that arrive while a catch-up is going on; run again in order when it's done.
-    private static readonly System.Collections.Generic.List<StoreType> deferred = new();
+    private static readonly List<StoreType> deferred = new();
     // Set while we offer our own shop, so the offer prefix lets it through.
     private static bool offeringOurs;
 
@@ -117,8 +118,8 @@ internal static class CatchUp
     }
 
     // Host: reconcile each fresh player with the best returner.
-    internal static void Plan(System.Collections.Generic.List<GameplayPlayerIdentity> fresh,
-        System.Collections.Generic.List<GameplayPlayerIdentity> restored, System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<Improvement>> builds)
+    internal static void Plan(List<GameplayPlayerIdentity> fresh,
+        List<GameplayPlayerIdentity> restored, Dictionary<string, List<Improvement>> builds)
     {
         if (!Plugin.CatchUpEnabled.Value || fresh.Count == 0 || !Game.IsServer)
         {
@@ -198,7 +199,7 @@ internal static class CatchUp
         lastProgress = Time.unscaledTime;
         hostSession = true;
         SetFlag(true);
-        var names = new System.Collections.Generic.List<string>();
+        var names = new List<string>();
         foreach (var pick in queue)
         {
             if (!names.Contains(pick.Name))
@@ -478,9 +479,9 @@ internal static class CatchUp
         }
     }
 
-    internal static System.Collections.Generic.List<ulong> Choosers(StoreManager store)
+    internal static List<ulong> Choosers(StoreManager store)
     {
-        var ids = new System.Collections.Generic.List<ulong>();
+        var ids = new List<ulong>();
         foreach (var player in Game.Players())
         {
             if (!ids.Contains(player.OwnerClientId))
@@ -606,7 +607,7 @@ internal static class CatchUp
 
     private static void DropTarget(ulong target)
     {
-        var kept = new System.Collections.Generic.List<Pick>(queue);
+        var kept = new List<Pick>(queue);
         queue.Clear();
         foreach (var pick in kept)
         {
@@ -695,7 +696,7 @@ internal static class CatchUp
             return;
         }
 
-        var pending = new System.Collections.Generic.List<StoreType>(deferred);
+        var pending = new List<StoreType>(deferred);
         deferred.Clear();
         var store = Game.Store;
         if (store == null)
@@ -906,7 +907,7 @@ internal static class CatchUp
                 return;
             }
 
-            var writer = new FastBufferWriter(payload.Length * 2 + 64, Allocator.Temp, -1);
+            var writer = new FastBufferWriter(payload.Length * 2 + 64, Allocator.Temp);
             try
             {
                 writer.WriteValueSafe(payload, false);
@@ -946,7 +947,7 @@ internal static class CatchUp
                     pick.Multiplier.ToString(inv),
                     pick.Name.Replace("|", "/")
                 });
-            var writer = new FastBufferWriter(payload.Length * 2 + 64, Allocator.Temp, -1);
+            var writer = new FastBufferWriter(payload.Length * 2 + 64, Allocator.Temp);
             try
             {
                 writer.WriteValueSafe(payload, false);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BepInEx.Logging;
 using HarmonyLib;
 
@@ -21,8 +22,8 @@ internal static class Recorder
 
     // Everything logged so far, keyed by the player's stable identity - NOT by
     // ClientId, which can change between joins.
-    internal static readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<Improvement>> Log = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<Improvement>>();
-    internal static readonly System.Collections.Generic.Dictionary<string, SavedPlayer> Known = new System.Collections.Generic.Dictionary<string, SavedPlayer>();
+    internal static readonly Dictionary<string, List<Improvement>> Log = new Dictionary<string, List<Improvement>>();
+    internal static readonly Dictionary<string, SavedPlayer> Known = new Dictionary<string, SavedPlayer>();
 
     internal static void ResetForNewRun()
     {
@@ -100,7 +101,7 @@ internal static class Recorder
     internal static void Add(string key, Improvement imp)
     {
         // Lists are created lazily, so a player with no picks has no entry in Log.
-        if (!Log.TryGetValue(key, out var list)) Log[key] = list = new System.Collections.Generic.List<Improvement>();
+        if (!Log.TryGetValue(key, out var list)) Log[key] = list = new List<Improvement>();
         list.Add(imp);
         // A CatchUp failure is ignored so that the pick stays in the log.
         try { CatchUp.NotePick(key); } catch { }
@@ -128,10 +129,10 @@ internal static class Recorder
     /// When each player object was initialized. Stat messages applied right after that
     /// are the character's starting stats, not picks.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<ulong, float> initTime = new System.Collections.Generic.Dictionary<ulong, float>();
+    private static readonly Dictionary<ulong, float> initTime = new Dictionary<ulong, float>();
 
     /// <summary>Cache of ClientId → key, used to name the messages below.</summary>
-    private static readonly System.Collections.Generic.Dictionary<ulong, string> keyCache = new System.Collections.Generic.Dictionary<ulong, string>();
+    private static readonly Dictionary<ulong, string> keyCache = new Dictionary<ulong, string>();
 
     /// <summary>
     /// Prefix, so the timestamp exists before any stat message that the initialization itself
@@ -171,7 +172,7 @@ internal static class Recorder
             // the character's starting stats, not an upgrade the player picked.
             if (initTime.TryGetValue(clientId, out var t) && UnityEngine.Time.unscaledTime - t < StartingStatsWindow) return;
 
-            var list = new System.Collections.Generic.List<StatEntry>();
+            var list = new List<StatEntry>();
             foreach (var m in messages) if (m != null)
                     list.Add(new StatEntry { Stat = m.Stat.ToString(), Value = m.Value, Type = m.Type.ToString() });
             // A message batch with only null entries adds nothing to the log.
